@@ -104,12 +104,11 @@ namespace FormatBrush
                     }
 
                     var pkg = (PackageRequestV3)package;
-                    // This test uses ScanBoardIndex, while the lookups above use ScanboardAddr.
-                    if (((pkg.ScanBoardIndex == 0x10000A8) && !isExistCollect))
+                    if (((pkg.ScanboardAddr == 0x10000A8) && !isExistCollect))
                     {
                         continue;
                     }
-                    if (((pkg.ScanBoardIndex == 46) && !isExistIRCase))
+                    if (((pkg.ScanboardAddr == 46) && !isExistIRCase))
                     {
                         continue;
                     }
@@ -215,9 +214,15 @@ namespace FormatBrush
                     return false;
                 }
 
-                // The result of this last write is not checked; success is reported whatever it
-                // returns.
                 res = SendScanBoardParameters.Instance.Accessor.SendBinData(GetBinPackage(new byte[] { 1 }, 0x10000C6, 50), false, equipments, isBroadCast);
+                if (res != PackageResult.Success)
+                {
+                    if (Pencent != null)
+                    {
+                        Pencent(101, false);
+                    }
+                    return false;
+                }
 
             }
             catch (ReadWriteException ex)
@@ -303,9 +308,13 @@ namespace FormatBrush
         {
             try
             {
-                // ReadData returns null on any read failure. The Find call below then throws, and
-                // the general catch reports that exception.
+                // ReadData returns null when V3.txt can't be read or any read fails, and nothing
+                // is written then.
                 var packages = this.ReadData(SourceEquipment, null);
+                if (packages == null)
+                {
+                    return false;
+                }
 
                 var res = SendScanBoardParameters.Instance.Accessor.SendData(GetPackage(new byte[] { 0xff }, 0x2000100), false, equipments, isBroadCast);
                 if (res != PackageResult.Success)
@@ -333,11 +342,11 @@ namespace FormatBrush
                 foreach (var package in packages)
                 {
                     var pkg = (PackageRequestV3)package;
-                    if (((pkg.ScanBoardIndex == 0x10000A8) && !isExistCollect))
+                    if (((pkg.ScanboardAddr == 0x10000A8) && !isExistCollect))
                     {
                         continue;
                     }
-                    if (((pkg.ScanBoardIndex == 46) && !isExistIRCase))
+                    if (((pkg.ScanboardAddr == 46) && !isExistIRCase))
                     {
                         continue;
                     }
@@ -384,11 +393,25 @@ namespace FormatBrush
 
         /// <summary>
         /// Builds the list in the exact order BrushData writes it: fixed blocks and commands first,
-        /// then the entries from the config file. Returns null as soon as any read fails.
+        /// then the entries from the config file. Returns null when the config file can't be read
+        /// and as soon as any read fails.
         /// </summary>
         public List<IPackage> ReadData(AbstractEquipment equipment, Action<double, bool> Pencent)
         {
             var pkgInfo = ReadConfigFile();
+            if (pkgInfo.Item1 == null)
+            {
+                if (Pencent != null)
+                {
+                    Pencent(100, false);
+                }
+                ThreadNewUtils.Delay(100);
+                if (Pencent != null)
+                {
+                    Pencent(101, false);
+                }
+                return null;
+            }
 
             double preNum = 0;
             // Two extra shares cover the fixed blocks read after the file packages.
@@ -578,18 +601,7 @@ namespace FormatBrush
                 }
                 return null;
             }
-            // Progress is closed with 100 and 101 here, even though one more read follows. A
-            // failure in that read sends 100/101 again with false.
             package254.DataThree = readres.Data;
-            if (Pencent != null)
-            {
-                Pencent(100, true);
-            }
-            ThreadNewUtils.Delay(100);
-            if (Pencent != null)
-            {
-                Pencent(101, true);
-            }
 
             var package251 = new PackageRequestV3
             {
@@ -609,6 +621,15 @@ namespace FormatBrush
                     Pencent(101, false);
                 }
                 return null;
+            }
+            if (Pencent != null)
+            {
+                Pencent(100, true);
+            }
+            ThreadNewUtils.Delay(100);
+            if (Pencent != null)
+            {
+                Pencent(101, true);
             }
 
             var data = readres.Data;
@@ -768,9 +789,8 @@ namespace FormatBrush
         /// <summary>
         /// Each line is tab-separated: a hex address and a hex length, then optionally decimal
         /// sleep, timeout and after-timeout values and space-separated hex bytes. Lines with extra
-        /// fields go to the second list. A missing file or any parse error is swallowed, and only
-        /// the lines parsed up to that point are returned. A line with 3 to 5 fields also stops
-        /// parsing there.
+        /// fields go to the second list. Blank lines are skipped. A missing file or any parse
+        /// error, a line with 3 to 5 fields among them, gives two null lists.
         /// </summary>
         private ValueTuple<List<IPackage>, List<IPackage>> ReadConfigFile()
         {
@@ -782,6 +802,10 @@ namespace FormatBrush
                 string[] lines = File.ReadAllLines(configFile);
                 for (var line = 0; line < lines.Length; line++)
                 {
+                    if (string.IsNullOrWhiteSpace(lines[line]))
+                    {
+                        continue;
+                    }
                     var items = lines[line].Split('\t');
                     var info = new PackageRequestV3()
                     {
@@ -811,6 +835,7 @@ namespace FormatBrush
             }
             catch
             {
+                return new ValueTuple<List<IPackage>, List<IPackage>>(null, null);
             }
             return new ValueTuple<List<IPackage>, List<IPackage>>(packages, packages1);
         }

@@ -38,11 +38,11 @@ namespace FormatBrush
                 {
                     // Tag 0xA3 packets are sent only when byte 82 of the tag 160 packet equals 3.
                     // Tag 0x2E packets are sent only when byte 846 of the tag 0x37 packet equals
-                    // 5. If either source packet is absent, its flag stays false and the dependent
-                    // packets are skipped.
+                    // 5 and the tag 160 packet is present too. If a source packet is absent, the
+                    // flag stays false and the dependent packets are skipped.
                     isConAdjust = conpgpkrequest.DataFour[82] == 3;
                 }
-                if (swAdjustpgpkrequest != null)
+                if (swAdjustpgpkrequest != null && conpgpkrequest != null)
                 {
                     isSwAdjust = swAdjustpgpkrequest.DataFour[846] == 5;
                 }
@@ -118,8 +118,8 @@ namespace FormatBrush
         {
             try
             {
-                // ReadData returns null when any read fails. Enumerating that null throws, and the
-                // general catch below reports the failure.
+                // ReadData returns null when V4.txt can't be read or any read fails. Enumerating
+                // that null throws, and the general catch below reports the failure.
                 var packages = ReadData(SourceEquipment, null);
                 ProtocalLibComomon.PackageResult result = PackageResult.Memory;
                 foreach (var package in packages)
@@ -150,6 +150,13 @@ namespace FormatBrush
         public List<IPackage> ReadData(AbstractEquipment equipment, Action<double, bool> Pencent)
         {
             var packgs = ReadConfigFile();
+            if (packgs.Normal == null)
+            {
+                Pencent?.Invoke(100,false);
+                ThreadNewUtils.Delay(100);
+                Pencent?.Invoke(101,false);
+                return null;
+            }
             // Only the "Normal" packets are read from the device. The "Extra" packets keep the
             // data taken from the settings file and are appended after the read ones.
             var packages = packgs.Normal;//需要下发的包体
@@ -198,17 +205,21 @@ namespace FormatBrush
             List<IPackage> ScanBoardPackages = new List<IPackage>();
             try
             {
-                // A missing file or any malformed line ends parsing silently. Lines already parsed
-                // are kept and the rest are dropped.
+                // Blank lines are skipped. A missing file or any malformed line gives two null
+                // lists.
                 var infos = File.ReadAllLines(fileName);
                 for (int i = 0; i < infos.Length; i++)
                 {
+                    if (string.IsNullOrWhiteSpace(infos[i]))
+                    {
+                        continue;
+                    }
                     var infosInfo = infos[i].Split('\t');
                     var package = new PackageRequestV4();
                     package.TagAddr = uint.Parse(infosInfo[0], System.Globalization.NumberStyles.HexNumber);
                     package.Length = int.Parse(infosInfo[1], System.Globalization.NumberStyles.HexNumber);
                     // Once a third field exists, all seven fields are required. Otherwise the
-                    // indexing throws into the empty catch.
+                    // indexing throws into the catch.
                     if (infosInfo.Length > 2)
                     {
                         package.Offset = int.Parse(infosInfo[2], System.Globalization.NumberStyles.HexNumber);
@@ -232,7 +243,7 @@ namespace FormatBrush
             }
             catch
             {
-
+                return (null, null);
             }
             return (ControllerPackages, ScanBoardPackages);
         }

@@ -1,9 +1,7 @@
-using Nova.DMLayer.Common;
 using ProtocalLibComomon;
 using SI.ControllerMode;
 using SI.ControllerMode.Equipment;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -38,31 +36,24 @@ namespace FormatBrush.Tests
         }
 
         [Theory]
-        [InlineData(EquipmentConnectionMode.V3, "V3.txt", "2000000\t10\n7000000\t4\t0\t0\t0\t01 02 03 04\nzz\n6000200\t200", 0x2000000u, 0x7000000u)]
-        [InlineData(EquipmentConnectionMode.V4, "V4.txt", "A0\t10\nA3\t4\t0\t0\t0\t0\t01 02 03 04\nzz\n37\t400", 0xA0u, 0xA3u)]
-        public void ReadConfigFileSendsExtraLinesAsIsAndStopsAtAMalformedLine(EquipmentConnectionMode mode, string file, string text,
-            uint read, uint extra)
+        [InlineData(EquipmentConnectionMode.V3, "V3.txt", "2000000\t10\n\n7000000\t4\t0\t0\t0\t01 02 03 04\n6000200\t200\n\n", 0x2000000u, 0x6000200u, 0x7000000u)]
+        [InlineData(EquipmentConnectionMode.V4, "V4.txt", "A0\t10\n\nA3\t4\t0\t0\t0\t0\t01 02 03 04\n37\t400\n\n", 0xA0u, 0x37u, 0xA3u)]
+        public void ReadConfigFileSkipsBlankLinesSendsExtraLinesAsIsAndFailsOnAMalformedLine(EquipmentConnectionMode mode, string file,
+            string text, uint read, uint readAfterBlankLine, uint extra)
         {
             var cards = new Cards(mode);
-            var folder = ApplicationConstants.FormatBrushFolderPath;
-            ApplicationConstants.FormatBrushFolderPath = Directory.CreateTempSubdirectory().FullName;
-            List<IPackage> packages;
-            try
-            {
-                File.WriteAllText(Path.Combine(ApplicationConstants.FormatBrushFolderPath, file), text);
-                packages = cards.Brush.ReadData(cards.Source, null);
-            }
-            finally
-            {
-                Directory.Delete(ApplicationConstants.FormatBrushFolderPath, true);
-                ApplicationConstants.FormatBrushFolderPath = folder;
-            }
+            List<IPackage> packages = null;
 
-            // The line after the malformed one is dropped: the read block and the extra line are last.
-            Assert.Equal(read, Cards.Block(packages[^2]).Place);
-            Assert.Equal(0x10, Cards.Block(packages[^2]).Data.Length);
+            Cards.WithConfigFile(file, text, () => packages = cards.Brush.ReadData(cards.Source, null));
+            Cards.WithConfigFile(file, text.Replace("\n\n", "\nzz\n"), () => Assert.Null(cards.Brush.ReadData(cards.Source, cards.Report)));
+
+            // The read blocks, then the extra line, come last.
+            Assert.Equal(read, Cards.Block(packages[^3]).Place);
+            Assert.Equal(0x10, Cards.Block(packages[^3]).Data.Length);
+            Assert.Equal(readAfterBlankLine, Cards.Block(packages[^2]).Place);
             Assert.Equal(extra, Cards.Block(packages[^1]).Place);
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, Cards.Block(packages[^1]).Data);
+            Assert.Equal(new[] { (100.0, false), (101.0, false) }, cards.Progress);
         }
 
         [Theory]

@@ -29,6 +29,29 @@ namespace FormatBrush.Tests
         }
 
         [Theory]
+        [InlineData(3, 0, 0x11, 0)]
+        [InlineData(0, 5, 0, 0x22)]
+        public void BrushDataSendsTheCollectAndIRGroupsOnlyWhenTheirFlagsAreSet(byte byte82, byte byte334, byte collect, byte ir)
+        {
+            var cards = new Cards(EquipmentConnectionMode.V3);
+            cards.Write(0x2000000, 82, byte82);
+            cards.Write(0x6000200, 334, byte334);
+
+            Cards.WithConfigFile("V3.txt", "2000000\t200\n6000200\t200\n10000A8\t1\t0\t0\t0\t11\n2E\t1\t0\t0\t0\t22", () =>
+            {
+                // Without the two commands after which BrushData waits for the cabinets to come back.
+                var packages = cards.Brush.ReadData(cards.Source, null).FindAll(r => Cards.Block(r).Place is not (0x1000080 or 0x100000B));
+                Assert.True(cards.Brush.BrushData(packages, cards.Targets.Take(1).ToList(), false, null));
+                Assert.True(cards.Brush.BrushData(cards.Source, cards.Targets.Skip(1).ToList(), false));
+            });
+
+            foreach (var target in cards.Targets)
+            {
+                Assert.Equal(new[] { collect, ir }, new[] { cards.Read(target, 0x10000A8, 0, 1)[0], cards.Read(target, 46, 0, 1)[0] });
+            }
+        }
+
+        [Theory]
         [InlineData(0x00, 0x00, 0x1000, 2 * 100 * 3 * 2)]
         [InlineData(0x20, 0x10, 0x800, 2 * 100 * 3 * 4)]
         public void CalcPkgLengthDerivesTheLengthsFromTheFirstBlock(byte byte33, byte byte251, int length3004000, int length4000000)

@@ -1,9 +1,12 @@
 using FourthGenProtocolLib;
+using Nova.DMLayer.Common;
 using ProtocalLibComomon;
 using ScanBoardAccessor;
 using SI.ControllerMode;
 using SI.ControllerMode.Equipment;
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using ThirdGenProtocolLib;
 using Xunit;
@@ -84,6 +87,25 @@ namespace FormatBrush.Tests
         public static ReceivingCard Card(int index)
         {
             return new ReceivingCard { IpAddress = "127.0.0.1", OutputId = 1, Index = index, ModelId = 0x1234 };
+        }
+
+        /// <summary>
+        /// Runs with a settings file of the given text in place of the shipped one.
+        /// </summary>
+        public static void WithConfigFile(string file, string text, Action run)
+        {
+            var folder = ApplicationConstants.FormatBrushFolderPath;
+            ApplicationConstants.FormatBrushFolderPath = Directory.CreateTempSubdirectory().FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(ApplicationConstants.FormatBrushFolderPath, file), text);
+                run();
+            }
+            finally
+            {
+                Directory.Delete(ApplicationConstants.FormatBrushFolderPath, true);
+                ApplicationConstants.FormatBrushFolderPath = folder;
+            }
         }
 
         public void Report(double value, bool ok)
