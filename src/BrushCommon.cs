@@ -46,12 +46,10 @@ namespace FormatBrush
         public void SetCommand()
         {
             EquipmentConnectionMode selectedEquipmentConnectionMode = NormalSingleton<SelectedEquipmentManager>.Instance.SelectedEquipmentConnectionMode;
-            EquipmentConnectionMode _equipmentConnectMode;
-            _equipmentConnectMode = selectedEquipmentConnectionMode;
 
             // The mode is read once per call. V4 and V4Hybrid get BrushV4; V3 and Hybrid get
             // BrushV3. Any other mode leaves FormatBrush unchanged, so it stays null on first use.
-            switch (_equipmentConnectMode)
+            switch (selectedEquipmentConnectionMode)
             {
                 case EquipmentConnectionMode.V4:
                 case EquipmentConnectionMode.V4Hybrid:
