@@ -20,7 +20,7 @@ using ThirdGenProtocolLib;
 
 namespace FormatBrush
 {
-    public class BrushV3 : Nova.SampleFrameWork.Common.AbstractService<BrushV3>, IFormatBrush
+    public class BrushV3 : AbstractService<BrushV3>, IFormatBrush
     {
         public bool BrushData(List<IPackage> packages, List<AbstractEquipment> equipments,
             bool isBroadCast, Action<double, bool> Pencent)
@@ -93,7 +93,7 @@ namespace FormatBrush
 
                 foreach (var package in packages)
                 {
-                    preNum += (addNum);
+                    preNum += addNum;
                     if (preNum > 100.0)
                     {
                         preNum = 100.0;
@@ -104,11 +104,11 @@ namespace FormatBrush
                     }
 
                     var pkg = (PackageRequestV3)package;
-                    if (((pkg.ScanboardAddr == 0x10000A8) && !isExistCollect))
+                    if (pkg.ScanboardAddr == 0x10000A8 && !isExistCollect)
                     {
                         continue;
                     }
-                    if (((pkg.ScanboardAddr == 46) && !isExistIRCase))
+                    if (pkg.ScanboardAddr == 46 && !isExistIRCase)
                     {
                         continue;
                     }
@@ -342,11 +342,11 @@ namespace FormatBrush
                 foreach (var package in packages)
                 {
                     var pkg = (PackageRequestV3)package;
-                    if (((pkg.ScanboardAddr == 0x10000A8) && !isExistCollect))
+                    if (pkg.ScanboardAddr == 0x10000A8 && !isExistCollect)
                     {
                         continue;
                     }
-                    if (((pkg.ScanboardAddr == 46) && !isExistIRCase))
+                    if (pkg.ScanboardAddr == 46 && !isExistIRCase)
                     {
                         continue;
                     }
@@ -480,8 +480,8 @@ namespace FormatBrush
             // The first read fetches 0x100 bytes only to learn the size. The first four bytes are
             // a little-endian count, and 256 is added. For example, bytes 00 10 00 00 give 0x1000
             // + 256 = 4352, and the block is then read again at that length.
-            package257.Length = (int)((readres.Data[3] << 24) | (readres.Data[2] << 16) | (readres.Data[1] << 8) |
-                                       (readres.Data[0])) + 256;
+            package257.Length = ((readres.Data[3] << 24) | (readres.Data[2] << 16) | (readres.Data[1] << 8) |
+                                  (readres.Data[0])) + 256;
             readres = SendScanBoardParameters.Instance.Accessor.ReadData(package257, false, equipment);
             if (readres.State != PackageResult.Success)
             {
@@ -522,8 +522,8 @@ namespace FormatBrush
                 }
                 return null;
             }
-            package255.Length = (int)((readres.Data[3] << 24) | (readres.Data[2] << 16) | (readres.Data[1] << 8) |
-                                       (readres.Data[0])) + 256;
+            package255.Length = ((readres.Data[3] << 24) | (readres.Data[2] << 16) | (readres.Data[1] << 8) |
+                                  (readres.Data[0])) + 256;
 
             readres = SendScanBoardParameters.Instance.Accessor.ReadData(package255, false, equipment);
             if (readres.State != PackageResult.Success)
@@ -792,7 +792,7 @@ namespace FormatBrush
         /// fields go to the second list. Blank lines are skipped. A missing file or any parse
         /// error, a line with 3 to 5 fields among them, gives two null lists.
         /// </summary>
-        private ValueTuple<List<IPackage>, List<IPackage>> ReadConfigFile()
+        private (List<IPackage>, List<IPackage>) ReadConfigFile()
         {
             var configFile = Path.Combine(ApplicationConstants.FormatBrushFolderPath, "V3.txt");
             var packages = new List<IPackage>();
@@ -835,14 +835,14 @@ namespace FormatBrush
             }
             catch
             {
-                return new ValueTuple<List<IPackage>, List<IPackage>>(null, null);
+                return (null, null);
             }
-            return new ValueTuple<List<IPackage>, List<IPackage>>(packages, packages1);
+            return (packages, packages1);
         }
 
-        private ThirdGenProtocolLib.PackageRequestV3 GetPackage(byte[] data, uint tag, int sleepTime = 0, int timeout = 0, int afterTimeOut = 0, int scanboardindex = 0)
+        private PackageRequestV3 GetPackage(byte[] data, uint tag, int sleepTime = 0, int timeout = 0, int afterTimeOut = 0, int scanboardindex = 0)
         {
-            var info = new PackageRequestV3()
+            return new PackageRequestV3()
             {
                 DataThree = data,
                 ScanboardAddr = tag,
@@ -851,7 +851,6 @@ namespace FormatBrush
                 ScanBoardIndex = scanboardindex,
                 AfterTimeout = afterTimeOut
             };
-            return info;
         }
 
         /// <summary>
