@@ -78,7 +78,7 @@ namespace FormatBrush
                 // packages read from the source. If a package is absent, its flag stays false and
                 // the matching group is skipped.
                 var CollectPkg = (PackageRequestV3)packages.Find(r => ((PackageRequestV3)r).ScanboardAddr == 0x2000000);
-                var RrcvPkg = (PackageRequestV3)packages.Find(r => ((PackageRequestV3)r).ScanboardAddr == 0x6000200);
+                var IRCasePkg = (PackageRequestV3)packages.Find(r => ((PackageRequestV3)r).ScanboardAddr == 0x6000200);
                 bool isExistCollect = false;
                 bool isExistIRCase = false;
                 if (CollectPkg != null)
@@ -86,9 +86,9 @@ namespace FormatBrush
                     isExistCollect = CollectPkg.DataThree[82] == 3;
                 }
 
-                if (RrcvPkg != null)
+                if (IRCasePkg != null)
                 {
-                    isExistIRCase = RrcvPkg.DataThree[334] == 5;
+                    isExistIRCase = IRCasePkg.DataThree[334] == 5;
                 }
 
                 foreach (var package in packages)
@@ -276,8 +276,8 @@ namespace FormatBrush
                 ThreadUtils.Delay(500);
                 foreach (var item in equipments)
                 {
-                    bool exit = cabinetInfoList.Exists(r => r.OutputId == item.OutputId && r.Index == item.Index);
-                    if (!exit)
+                    bool exist = cabinetInfoList.Exists(r => r.OutputId == item.OutputId && r.Index == item.Index);
+                    if (!exist)
                     {
                         isAllExist = false;
                         break;
@@ -327,7 +327,7 @@ namespace FormatBrush
                     return false;
                 }
                 var CollectPkg = (PackageRequestV3)packages.Find(r => ((PackageRequestV3)r).ScanboardAddr == 0x2000000);
-                var RrcvPkg = (PackageRequestV3)packages.Find(r => ((PackageRequestV3)r).ScanboardAddr == 0x6000200);
+                var IRCasePkg = (PackageRequestV3)packages.Find(r => ((PackageRequestV3)r).ScanboardAddr == 0x6000200);
                 bool isExistCollect = false;
                 bool isExistIRCase = false;
                 if (CollectPkg != null)
@@ -335,9 +335,9 @@ namespace FormatBrush
                     isExistCollect = CollectPkg.DataThree[82] == 3;
                 }
 
-                if (RrcvPkg != null)
+                if (IRCasePkg != null)
                 {
-                    isExistIRCase = RrcvPkg.DataThree[334] == 5;
+                    isExistIRCase = IRCasePkg.DataThree[334] == 5;
                 }
                 foreach (var package in packages)
                 {
@@ -796,7 +796,7 @@ namespace FormatBrush
         {
             var configFile = Path.Combine(ApplicationConstants.FormatBrushFolderPath, "V3.txt");
             var packages = new List<IPackage>();
-            var packages1 = new List<IPackage>();
+            var extraPackages = new List<IPackage>();
             try
             {
                 string[] lines = File.ReadAllLines(configFile);
@@ -825,7 +825,7 @@ namespace FormatBrush
                         }
                         info.DataThree = data;
 
-                        packages1.Add(info);
+                        extraPackages.Add(info);
                     }
                     else
                     {
@@ -837,7 +837,7 @@ namespace FormatBrush
             {
                 return (null, null);
             }
-            return (packages, packages1);
+            return (packages, extraPackages);
         }
 
         private PackageRequestV3 GetPackage(byte[] data, uint tag, int sleepTime = 0, int timeout = 0, int afterTimeOut = 0, int scanboardindex = 0)

@@ -30,21 +30,21 @@ namespace FormatBrush
                 ProtocalLibComomon.PackageResult result = PackageResult.Memory;
                 // The cast inside the predicate throws for any element that is not a
                 // PackageRequestV4. Every package in the list must be of that type.
-                PackageRequestV4 conpgpkrequest = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 160);
-                PackageRequestV4 swAdjustpgpkrequest = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 0x37);
+                PackageRequestV4 conAdjustRequest = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 160);
+                PackageRequestV4 swAdjustRequest = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 0x37);
                 bool isConAdjust = false;
                 bool isSwAdjust = false;
-                if (conpgpkrequest != null)
+                if (conAdjustRequest != null)
                 {
                     // Tag 0xA3 packets are sent only when byte 82 of the tag 160 packet equals 3.
                     // Tag 0x2E packets are sent only when byte 846 of the tag 0x37 packet equals
                     // 5 and the tag 160 packet is present too. If a source packet is absent, the
                     // flag stays false and the dependent packets are skipped.
-                    isConAdjust = conpgpkrequest.DataFour[82] == 3;
+                    isConAdjust = conAdjustRequest.DataFour[82] == 3;
                 }
-                if (swAdjustpgpkrequest != null && conpgpkrequest != null)
+                if (swAdjustRequest != null && conAdjustRequest != null)
                 {
-                    isSwAdjust = swAdjustpgpkrequest.DataFour[846] == 5;
+                    isSwAdjust = swAdjustRequest.DataFour[846] == 5;
                 }
 
                 foreach (var package in packages)
@@ -74,8 +74,8 @@ namespace FormatBrush
                         // Width and height are little-endian 16-bit values at bytes 23-26 of the
                         // tag 160 packet. That packet must be present here, since isSwAdjust can
                         // only be true when it is.
-                        int scanboardwidth = conpgpkrequest.DataFour[23] | (conpgpkrequest.DataFour[24] << 8);
-                        int scanboardheigth = conpgpkrequest.DataFour[25] | (conpgpkrequest.DataFour[26] << 8);
+                        int scanboardwidth = conAdjustRequest.DataFour[23] | (conAdjustRequest.DataFour[24] << 8);
+                        int scanboardheigth = conAdjustRequest.DataFour[25] | (conAdjustRequest.DataFour[26] << 8);
 
                         ((PackageRequestV4)package).SleepTime = (scanboardwidth * scanboardheigth * 16 / 65535 * 380 + (int)(scanboardwidth * scanboardheigth * 16 / 255 * 0.3)) / 4;
                     }
@@ -149,8 +149,8 @@ namespace FormatBrush
 
         public List<IPackage> ReadData(AbstractEquipment equipment, Action<double, bool> Pencent)
         {
-            var packgs = ReadConfigFile();
-            if (packgs.Normal == null)
+            var pkgInfo = ReadConfigFile();
+            if (pkgInfo.Normal == null)
             {
                 Pencent?.Invoke(100,false);
                 ThreadNewUtils.Delay(100);
@@ -159,7 +159,7 @@ namespace FormatBrush
             }
             // Only the "Normal" packets are read from the device. The "Extra" packets keep the
             // data taken from the settings file and are appended after the read ones.
-            var packages = packgs.Normal;//需要下发的包体
+            var packages = pkgInfo.Normal;//需要下发的包体
             double StepEcpect = 100.0 / packages.Count;
             // Progress starts at the first step, so the last successful read reports 100 before
             // the closing 100/101 pair.
@@ -184,11 +184,11 @@ namespace FormatBrush
             }
             // This appends to the list that is returned, so the Normal tuple item and the result
             // are the same list.
-            packgs.Normal.AddRange(packgs.Extra);
+            pkgInfo.Normal.AddRange(pkgInfo.Extra);
             Pencent?.Invoke(100,true);
             ThreadNewUtils.Delay(100);
             Pencent?.Invoke(101,true);
-            return packgs.Normal;
+            return pkgInfo.Normal;
 
         }
 
@@ -207,32 +207,32 @@ namespace FormatBrush
             {
                 // Blank lines are skipped. A missing file or any malformed line gives two null
                 // lists.
-                var infos = File.ReadAllLines(fileName);
-                for (int i = 0; i < infos.Length; i++)
+                var lines = File.ReadAllLines(fileName);
+                for (int i = 0; i < lines.Length; i++)
                 {
-                    if (string.IsNullOrWhiteSpace(infos[i]))
+                    if (string.IsNullOrWhiteSpace(lines[i]))
                     {
                         continue;
                     }
-                    var infosInfo = infos[i].Split('\t');
+                    var items = lines[i].Split('\t');
                     var package = new PackageRequestV4();
-                    package.TagAddr = uint.Parse(infosInfo[0], System.Globalization.NumberStyles.HexNumber);
-                    package.Length = int.Parse(infosInfo[1], System.Globalization.NumberStyles.HexNumber);
+                    package.TagAddr = uint.Parse(items[0], System.Globalization.NumberStyles.HexNumber);
+                    package.Length = int.Parse(items[1], System.Globalization.NumberStyles.HexNumber);
                     // Once a third field exists, all seven fields are required. Otherwise the
                     // indexing throws into the catch.
-                    if (infosInfo.Length > 2)
+                    if (items.Length > 2)
                     {
-                        package.Offset = int.Parse(infosInfo[2], System.Globalization.NumberStyles.HexNumber);
-                        package.SleepTime = int.Parse(infosInfo[3]);
-                        package.Timeout = int.Parse(infosInfo[4]);
-                        package.AfterTimeout = int.Parse(infosInfo[5]);
-                        var xx = infosInfo[6].Split(' ');
-                        var xxx = new byte[xx.Length];
-                        for (int j = 0; j < xx.Length; j++)
+                        package.Offset = int.Parse(items[2], System.Globalization.NumberStyles.HexNumber);
+                        package.SleepTime = int.Parse(items[3]);
+                        package.Timeout = int.Parse(items[4]);
+                        package.AfterTimeout = int.Parse(items[5]);
+                        var values = items[6].Split(' ');
+                        var data = new byte[values.Length];
+                        for (int j = 0; j < values.Length; j++)
                         {
-                            xxx[j] = byte.Parse(xx[j], System.Globalization.NumberStyles.HexNumber);
+                            data[j] = byte.Parse(values[j], System.Globalization.NumberStyles.HexNumber);
                         }
-                        package.DataFour = xxx;
+                        package.DataFour = data;
                         ScanBoardPackages.Add(package);
                     }
                     else
