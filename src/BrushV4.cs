@@ -15,7 +15,7 @@ using System.IO;
 
 namespace FormatBrush
 {
-    public class BrushV4 : AbstractService<BrushV4>, ProtocalLibComomon.IFormatBrush
+    public class BrushV4 : AbstractService<BrushV4>, IFormatBrush
     {
 
         public bool BrushData(List<IPackage> packages, List<AbstractEquipment> equipments, bool isBroadCast, Action<double,bool> Pencent)
@@ -27,7 +27,7 @@ namespace FormatBrush
                 // clamp below and reads 99.
                 double StepEcpect = 100.0 / packages.Count;
                 Pencent?.Invoke(StepEcpect,true);
-                ProtocalLibComomon.PackageResult result = PackageResult.Memory;
+                PackageResult result = PackageResult.Memory;
                 // The cast inside the predicate throws for any element that is not a
                 // PackageRequestV4. Every package in the list must be of that type.
                 PackageRequestV4 conAdjustRequest = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 160);
@@ -58,7 +58,7 @@ namespace FormatBrush
                         nowpencent = 99;
                     }
                     Pencent?.Invoke(nowpencent, true);
-                    PackageRequestV4 package4 = ((PackageRequestV4)package);
+                    PackageRequestV4 package4 = (PackageRequestV4)package;
                     if (package4.TagAddr == 0xA3 && !isConAdjust)
                     {
                         continue;
@@ -77,13 +77,13 @@ namespace FormatBrush
                         int scanboardwidth = conAdjustRequest.DataFour[23] | (conAdjustRequest.DataFour[24] << 8);
                         int scanboardheigth = conAdjustRequest.DataFour[25] | (conAdjustRequest.DataFour[26] << 8);
 
-                        ((PackageRequestV4)package).SleepTime = (scanboardwidth * scanboardheigth * 16 / 65535 * 380 + (int)(scanboardwidth * scanboardheigth * 16 / 255 * 0.3)) / 4;
+                        package4.SleepTime = (scanboardwidth * scanboardheigth * 16 / 65535 * 380 + (int)(scanboardwidth * scanboardheigth * 16 / 255 * 0.3)) / 4;
                     }
 
                     result = SendScanBoardParameters.Instance.Accessor.SendData(package, false, equipments, isBroadCast, 30000);
                     if (result != PackageResult.OK)
                     {
-                        NovaMessageBox.Show($"格式刷参数失败,{result}", Controls.MessageBox.NovaMessageBoxImage.Error);
+                        NovaMessageBox.Show($"格式刷参数失败,{result}", NovaMessageBoxImage.Error);
                         // A reported value of 101 marks the end of the operation, and the flag
                         // tells whether it succeeded. On success it is preceded by 100 and a 100
                         // ms pause.
@@ -98,13 +98,13 @@ namespace FormatBrush
             }
             catch (ReadWriteException)
             {
-                NovaMessageBox.Show("格式刷参数失败", Controls.MessageBox.NovaMessageBoxImage.Error);
+                NovaMessageBox.Show("格式刷参数失败", NovaMessageBoxImage.Error);
                 Pencent?.Invoke(101, false);
                 return false;
             }
             catch (Exception)
             {
-                NovaMessageBox.Show("格式刷参数失败", Controls.MessageBox.NovaMessageBoxImage.Error);
+                NovaMessageBox.Show("格式刷参数失败", NovaMessageBoxImage.Error);
                 Pencent?.Invoke(101, false);
                 return false;
             }
@@ -121,13 +121,13 @@ namespace FormatBrush
                 // ReadData returns null when V4.txt can't be read or any read fails. Enumerating
                 // that null throws, and the general catch below reports the failure.
                 var packages = ReadData(SourceEquipment, null);
-                ProtocalLibComomon.PackageResult result = PackageResult.Memory;
+                PackageResult result = PackageResult.Memory;
                 foreach (var package in packages)
                 {
                     result = SendScanBoardParameters.Instance.Accessor.SendData(package, false, equipments, isBroadCast, 30000);
                     if (result != PackageResult.OK)
                     {
-                        NovaMessageBox.Show($"格式刷参数失败,{result}", Controls.MessageBox.NovaMessageBoxImage.Error);
+                        NovaMessageBox.Show($"格式刷参数失败,{result}", NovaMessageBoxImage.Error);
                         return false;
                     }
                 }
@@ -136,12 +136,12 @@ namespace FormatBrush
             }
             catch (ReadWriteException ex)
             {
-                NovaMessageBox.Show($"格式刷参数失败,{ex.State}", Controls.MessageBox.NovaMessageBoxImage.Error);
+                NovaMessageBox.Show($"格式刷参数失败,{ex.State}", NovaMessageBoxImage.Error);
                 return false;
             }
             catch (Exception ex)
             {
-                NovaMessageBox.Show("格式刷参数失败," + ex.Message, Controls.MessageBox.NovaMessageBoxImage.Warning);
+                NovaMessageBox.Show("格式刷参数失败," + ex.Message, NovaMessageBoxImage.Warning);
                 return false;
             }
             return true;
@@ -216,13 +216,13 @@ namespace FormatBrush
                     }
                     var items = lines[i].Split('\t');
                     var package = new PackageRequestV4();
-                    package.TagAddr = uint.Parse(items[0], System.Globalization.NumberStyles.HexNumber);
-                    package.Length = int.Parse(items[1], System.Globalization.NumberStyles.HexNumber);
+                    package.TagAddr = uint.Parse(items[0], NumberStyles.HexNumber);
+                    package.Length = int.Parse(items[1], NumberStyles.HexNumber);
                     // Once a third field exists, all seven fields are required. Otherwise the
                     // indexing throws into the catch.
                     if (items.Length > 2)
                     {
-                        package.Offset = int.Parse(items[2], System.Globalization.NumberStyles.HexNumber);
+                        package.Offset = int.Parse(items[2], NumberStyles.HexNumber);
                         package.SleepTime = int.Parse(items[3]);
                         package.Timeout = int.Parse(items[4]);
                         package.AfterTimeout = int.Parse(items[5]);
@@ -230,7 +230,7 @@ namespace FormatBrush
                         var data = new byte[values.Length];
                         for (int j = 0; j < values.Length; j++)
                         {
-                            data[j] = byte.Parse(values[j], System.Globalization.NumberStyles.HexNumber);
+                            data[j] = byte.Parse(values[j], NumberStyles.HexNumber);
                         }
                         package.DataFour = data;
                         ScanBoardPackages.Add(package);
